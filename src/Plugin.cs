@@ -148,7 +148,7 @@ namespace DrateMex
             {
                 Config.VerboseLogging.SettingChanged -= OnVerboseLoggingChanged;
                 BeltRouteSession.ResetTool();
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(Guid);
             }
             catch
             {
