@@ -495,9 +495,8 @@ namespace DrateMex
             selectedMode = Memory.Cycle(selectedMode);
             RememberSelectedMode();
             if (currentTool != null) ApplyNativeField(currentTool, selectedMode);
-            string text = ModeText(selectedMode);
             Log.Info("Belt route mode remembered: " + BeltRoutingPolicy.ModeId(selectedMode));
-            try { UIRealtimeTip.Popup(text, true, 0); }
+            try { UIRealtimeTip.Popup(ModeText(selectedMode), true, 0); }
             catch { }
         }
 
