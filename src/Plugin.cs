@@ -717,7 +717,7 @@ namespace DrateMex
                                               Vector3[] snaps,
                                               ref float maxGridSlope,
                                               bool useOldPath,
-                                              ref int __result)
+                                              ref int result)
         {
             // Snap arrays shorter than 4 points are left to the native sampler.
             if (snaps == null || snaps.Length < 4) return true;
@@ -763,10 +763,10 @@ namespace DrateMex
             RouteGeometry.ReverseInto(reverseBuffer, count, snaps);
             snaps[0] = begin;
             snaps[count - 1] = end;
-            __result = count;
+            result = count;
             Log.Debug("Horizontal-last native reverse sample: " + count +
                       " points, rise=" + (end.magnitude - begin.magnitude).ToString("0.00"));
-            // Skips the native call; __result carries the point count.
+            // Skips the native call; result carries the point count.
             return false;
         }
     }
