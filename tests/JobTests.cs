@@ -34,7 +34,7 @@ namespace DrateMex.Tests
             Assert.True(game.Tab());
             Assert.Contains("RememberedMode = VerticalThenHorizontal", Host.ConfigText);
 
-            GameMain.history.unlockedTechs.Add(1711);
+            GameMain.history.unlockedTechs.Add(BeltRoutingPolicy.SlopeLimitTechId);
             game.Hover();
             Assert.Equal(Host.Native(true), game.Drag());
         }
